@@ -54,7 +54,6 @@ namespace UnityEngine
         public bool isAsset;
         public Transform transform { get; }
         public GameObject(string name = "New Game Object") { this.name = name; transform = (Transform)AddComponent(typeof(Transform)); }
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public Scene scene => new Scene { valid = !Root.isAsset };
         GameObject Root => transform.parent == null ? this : transform.parent.gameObject.Root;

@@ -105,12 +105,11 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
         public bool enabled { get; set; } = true;
         public Material[] sharedMaterials { get; set; } = new Material[0];
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.Clear(); foreach (var kv in block.values) dest.values[kv.Key] = kv.Value; }
-        public void SetPropertyBlock(MaterialPropertyBlock source) { block.Clear(); foreach (var kv in source.values) block.values[kv.Key] = kv.Value; }
+        // Nothing here sets a renderer's block, so it reads empty.
+        public void GetPropertyBlock(MaterialPropertyBlock dest) => dest.Clear();
         // The mesh's box carried through the transform; a renderer without a mesh is a point.
         public Bounds bounds
         {
