@@ -43,14 +43,17 @@ internal static class ModSettings
         SingleColor = config.Bind("Glow", "SingleColor", d.single, "#RRGGBB for colour mode 1.");
         Excluded = config.Bind("Filters", "Excluded", string.Join(";", d.excluded), "Prefab IDs without effects, joined by ';'.");
         for (int i = 0; i < 6; i++)
+        {
+            string section = "Category." + Sections[i];
             Categories[i] = new Category
             {
-                Enabled = config.Bind("Category." + Sections[i], "Enabled", d.categories[i], "Effects on this category."),
-                Hover = config.Bind("Category." + Sections[i], "Hover", d.floats[i], "Hover in this category."),
-                Spin = config.Bind("Category." + Sections[i], "Spin", d.spins[i], "Spin in this category."),
-                Glow = config.Bind("Category." + Sections[i], "Glow", d.glows[i], "Halo in this category."),
-                Color = config.Bind("Category." + Sections[i], "Color", d.colors[i], "#RRGGBB for colour mode 2.")
+                Enabled = config.Bind(section, "Enabled", d.categories[i], "Effects on this category."),
+                Hover = config.Bind(section, "Hover", d.floats[i], "Hover in this category."),
+                Spin = config.Bind(section, "Spin", d.spins[i], "Spin in this category."),
+                Glow = config.Bind(section, "Glow", d.glows[i], "Halo in this category."),
+                Color = config.Bind(section, "Color", d.colors[i], "#RRGGBB for colour mode 2.")
             };
+        }
     }
 
     internal static string Prefab(ItemDrop drop) =>
