@@ -263,9 +263,8 @@ namespace HoverLoot
         {
             if (!Open || draft == null) return;
             Styles();
-            int depth = GUI.depth;
-            // Draws above other OnGUI content. Depth and matrix are restored afterwards so other
-            // IMGUI drawing is not scaled.
+            // Draws above other OnGUI content. The engine reads the depth when OnGUI returns, so it
+            // stays set; the matrix is restored afterwards so other IMGUI drawing is not scaled.
             GUI.depth = -1000;
             Matrix4x4 oldMatrix = GUI.matrix;
             GUI.matrix = Matrix4x4.Scale(new Vector3(scale, scale, 1f));
@@ -276,7 +275,6 @@ namespace HoverLoot
             window.x = Mathf.Clamp(window.x, 0f, Mathf.Max(0f, Screen.width / scale - window.width));
             window.y = Mathf.Clamp(window.y, 0f, Mathf.Max(0f, Screen.height / scale - window.height));
             GUI.matrix = oldMatrix;
-            GUI.depth = depth;
         }
 
         private void DrawWindow(int id)

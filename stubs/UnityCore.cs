@@ -164,6 +164,7 @@ namespace UnityEngine
     {
         static readonly Dictionary<(Type, string), MethodInfo> Methods = new Dictionary<(Type, string), MethodInfo>();
         internal bool awake, started;
+        internal int guiDepth;
         internal void Wake() { awake = true; Call("Awake"); if (enabled && !dead) Call("OnEnable"); }
         internal void Sleep() { if (!awake) return; if (enabled) Call("OnDisable"); Call("OnDestroy"); awake = false; }
         internal bool Runs => awake && !dead && enabled && gameObject.activeInHierarchy;
@@ -192,7 +193,16 @@ namespace UnityEngine
             foreach (Camera c in Component.All.OfType<Camera>().Where(c => c.enabled && c.gameObject.activeInHierarchy && c.gameObject.scene.IsValid()).ToList())
                 Each("OnPreCull", c.gameObject.components.OfType<MonoBehaviour>());
             GUI.BeginFrame();
-            Each("OnGUI", scripts);
+            // Each script draws at the GUI.depth it leaves behind; the engine draws lower depths later, on top.
+            foreach (var b in scripts.ToList())
+            {
+                if (!b.Runs) continue;
+                int first = GUI.drawn.Count;
+                GUI.depth = b.guiDepth;
+                b.Call("OnGUI");
+                b.guiDepth = GUI.depth;
+                for (int i = first; i < GUI.drawn.Count; i++) GUI.drawn[i].depth = b.guiDepth;
+            }
             GUI.EndFrame();
             // Keys pressed for this frame are released, and read as up in the next.
             Input.up.Clear();

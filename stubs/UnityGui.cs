@@ -1,8 +1,10 @@
 // Stand-in for the Unity engine's immediate-mode GUI (GUI, GUISkin, GUIStyle, GUIUtility). It draws
-// nothing: each control drawn in a frame is recorded, and one pending pointer action, given in the
-// coordinates the drawing code uses inside GUI.Window, goes to the control whose rect holds it.
+// nothing: each control drawn in a frame is recorded, lowest GUI.depth last, and one pending pointer
+// action, given in the coordinates the drawing code uses inside GUI.Window, goes to the control whose
+// rect holds it.
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -31,7 +33,7 @@ namespace UnityEngine
         public delegate void WindowFunction(int id);
         public sealed class Control
         {
-            public string kind, text; public Rect rect;
+            public string kind, text; public Rect rect; public int depth;
             public override string ToString() => kind + " " + rect + " " + text.Replace("\n", " / ");
         }
         /// <summary>A pointer action: click, type (text), slide (value), drag (dx, dy) or wheel (dy).</summary>
@@ -47,7 +49,13 @@ namespace UnityEngine
         public static GUISkin skin { get; } = new GUISkin();
 
         internal static void BeginFrame() => drawn.Clear();
-        internal static void EndFrame() => pending = null;
+        internal static void EndFrame()
+        {
+            pending = null;
+            var order = drawn.OrderByDescending(c => c.depth).ToList();
+            drawn.Clear();
+            drawn.AddRange(order);
+        }
 
         // Records the control where it stands in the window and hands it the pending action it holds.
         static Pointer Take(string kind, Rect r, string text)

@@ -7,11 +7,17 @@ public class PanelTests : HostTest
 {
     void Tab(string name) { Run("key F6"); Click(name); }
     string Shown(string kind, string text) => Find(kind, text)?.text;
+    class Overlay : MonoBehaviour { void OnGUI() => GUI.Label(new Rect(0, 0, 10, 10), "overlay", null); }
 
     [Fact]
     public void HotkeysOpenAndEveryCloserClosesWithCursorRestored()
     {
         Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+        // Another script's overlay, though it draws after the panel's script, goes beneath the panel.
+        new GameObject("overlay").AddComponent<Overlay>();
+        Run("key F6");
+        Assert.Equal(new[] { "Label", "Window" }, GUI.drawn.Take(2).Select(c => c.kind));
+        Run("key F6", "frames 1");
         foreach (string closer in new[] { "key F6", "key Escape", "×", "Отменить" })
         {
             Run("key Alt+H");
