@@ -37,5 +37,5 @@ public abstract class HostTest : IDisposable
         host.Run("frames 1");
     }
     protected void Click(string text) => Act("click", GUI.drawn.Any(c => c.kind == "Toggle" && c.text.EndsWith(text)) ? "Toggle" : "Button", text);
-    protected string Rgb(int drop) => host.Halo(drop).Select(c => c.color.ToString().Substring(0, 7)).FirstOrDefault();
+    protected string Rgb(int drop) => host.Halo(drop).Select(c => Host.Rgb(c.color)).FirstOrDefault();
 }

@@ -97,7 +97,7 @@ public class PluginTests : HostTest
         ModSettings.Refresh();
         Run("frames 1");
         Assert.Equal("#E68B87", Rgb(4));
-        Assert.Equal(ParticlePalette.Read(host.drops[1], out _).ToString().Substring(0, 7), Rgb(1));
+        Assert.Equal(Host.Rgb(ParticlePalette.Read(host.drops[1], out _)), Rgb(1));
     }
 
     [Theory]

@@ -154,7 +154,7 @@ public sealed class Host : IDisposable
         Enumerable.Range(0, drops.Count).OrderBy(j => Vector3.Distance(c.matrix.GetPosition(), Model(j).position)).First() == i).ToList();
     public List<CommandBuffer.Command> Commands() => camera.GetCommandBuffers(CameraEvent.BeforeImageEffectsOpaque).SelectMany(b => b.commands).ToList();
 
-    static string Rgb(Color c) => c.ToString().Substring(0, 7);
+    public static string Rgb(Color c) => c.ToString().Substring(0, 7);
     static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
     /// <summary>Runs one command and the frames after it; returns what it prints.</summary>
