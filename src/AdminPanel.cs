@@ -19,7 +19,7 @@ namespace HoverLoot
         private static readonly Dictionary<string, string> Names = new Dictionary<string, string>();
         private readonly List<ItemDrop> catalog = new List<ItemDrop>();
         private PanelDraft draft;
-        private HarmonyLib.Harmony harmony;
+        private Harmony harmony;
         private bool hooksReady;
         private Rect window = new Rect(30f, 30f, 960f, 690f);
         private int tab;
@@ -37,7 +37,7 @@ namespace HoverLoot
         {
             try
             {
-                harmony = new HarmonyLib.Harmony("local.hoverloot.panel");
+                harmony = new Harmony("local.hoverloot.panel");
 
                 // Player.TakeInput drives movement / dodge / attack. Prefix to false = blocked while panel open.
                 harmony.Patch(

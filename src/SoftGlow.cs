@@ -165,7 +165,7 @@ namespace HoverLoot
                 // On failure the material's own texture is used and cached, so later calls do not
                 // retry.
                 existing = texture;
-                UnityEngine.Debug.LogWarning("HoverLoot alpha readback fallback for " + material.name + ": " + error.Message);
+                Debug.LogWarning("HoverLoot alpha readback fallback for " + material.name + ": " + error.Message);
             }
             finally
             {
