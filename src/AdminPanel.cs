@@ -62,16 +62,16 @@ namespace HoverLoot
 
                 // All ZInput button and key polls returning bool, every overload.
                 // Without forcing false, gameplay buttons keep firing even while the panel is open.
-                foreach (MethodInfo zm in AccessTools.GetDeclaredMethods(typeof(ZInput)))
+                foreach (MethodInfo poll in AccessTools.GetDeclaredMethods(typeof(ZInput)))
                 {
                     // Only bool-returning polls are patched, because the prefix writes a bool
                     // __result and would not match other return types.
-                    if (zm.ReturnType != typeof(bool)) continue;
-                    if (zm.Name != "GetButton" && zm.Name != "GetButtonDown" && zm.Name != "GetButtonUp" &&
-                        zm.Name != "GetKey" && zm.Name != "GetKeyDown" && zm.Name != "GetKeyUp")
+                    if (poll.ReturnType != typeof(bool)) continue;
+                    if (poll.Name != "GetButton" && poll.Name != "GetButtonDown" && poll.Name != "GetButtonUp" &&
+                        poll.Name != "GetKey" && poll.Name != "GetKeyDown" && poll.Name != "GetKeyUp")
                         continue;
 
-                    harmony.Patch(zm, prefix: new HarmonyMethod(typeof(PanelInput), nameof(PanelInput.BlockGameButton)));
+                    harmony.Patch(poll, prefix: new HarmonyMethod(typeof(PanelInput), nameof(PanelInput.BlockGameButton)));
                 }
 
                 hooksReady = true;
@@ -434,7 +434,7 @@ namespace HoverLoot
                 string id = ModSettings.Prefab(selected);
                 int category = ModSettings.CategoryOf(selected);
                 Color natural = ParticlePalette.Read(selected, out _);
-                Color accent = draft.colorMode == 1 ? ModSettings.ReadColor(draft.single, natural) : draft.colorMode == 2 ? ModSettings.ReadColor(draft.colors[category], natural) : natural;
+                Color glowColor = draft.colorMode == 1 ? ModSettings.ReadColor(draft.single, natural) : draft.colorMode == 2 ? ModSettings.ReadColor(draft.colors[category], natural) : natural;
                 // The preview is computed from the draft, not the applied settings. It shows
                 // effects only if the mod is on, the category is on and the prefab is not
                 // excluded.
@@ -446,8 +446,8 @@ namespace HoverLoot
                 Color oldColor = GUI.color;
                 if (itemActive && draft.glow && draft.glows[category])
                 {
-                    accent.a = draft.strength * .5f;
-                    GUI.color = accent;
+                    glowColor.a = draft.strength * .5f;
+                    GUI.color = glowColor;
                     // Radius 1 to 6 gives a halo of 124 to 184 px. Alpha is strength * 0.5, so at
                     // most 0.5.
                     float size = 112f + draft.radius * 12f;
