@@ -12,13 +12,13 @@ internal static class ParticlePalette
         float mix = PrefabMix(drop.m_itemData != null && drop.m_itemData.m_dropPrefab != null
             ? drop.m_itemData.m_dropPrefab.name : drop.name.Replace("(Clone)", "").Trim());
         // Objects outside a valid scene are scanned whatever their active state.
-        bool immutable = !drop.gameObject.scene.IsValid();
+        bool outsideScene = !drop.gameObject.scene.IsValid();
         var all = drop.GetComponentsInChildren<ParticleSystem>(true);
         // If any particle system sits under a loot-named object, only those systems are sampled.
         // Other effects on the item then cannot set the colour.
         bool lootSourcePresent = false;
         foreach (ParticleSystem candidate in all)
-            if ((immutable || candidate.gameObject.activeInHierarchy) && IsLoot(candidate))
+            if ((outsideScene || candidate.gameObject.activeInHierarchy) && IsLoot(candidate))
             {
                 lootSourcePresent = true;
                 break;
@@ -28,7 +28,7 @@ internal static class ParticlePalette
         float best = -1f;
         foreach (ParticleSystem system in all)
         {
-            if (!immutable && !system.gameObject.activeInHierarchy) continue;
+            if (!outsideScene && !system.gameObject.activeInHierarchy) continue;
             if (lootSourcePresent && !IsLoot(system)) continue;
             var renderer = system.GetComponent<ParticleSystemRenderer>();
             if (renderer == null) continue;
