@@ -78,10 +78,10 @@ internal sealed class PanelDraft
     {
         // Every colour is checked before anything is written, so a bad code leaves the stored
         // settings untouched. Returns a message on failure and null on success.
-        if (!ColorUtility.TryParseHtmlString(single, out Color check))
+        if (!ColorUtility.TryParseHtmlString(single, out _))
             return "Общий цвет: нужен формат #RRGGBB.";
         for (int i = 0; i < 6; i++)
-            if (!ColorUtility.TryParseHtmlString(colors[i], out check))
+            if (!ColorUtility.TryParseHtmlString(colors[i], out _))
                 return $"Проверь цвет категории «{ModSettings.Names[i]}».";
         Plugin.Enabled.Value = enabled; ModSettings.Hover.Value = hover;
         ModSettings.Spin.Value = spin; Plugin.OutlineEnabled.Value = glow;
