@@ -274,8 +274,8 @@ namespace HoverLoot
             }
             if (visible.Count == 0) return;
 
-            // Read here and restored at the end of the buffer. The code sets 8 (Always) to ignore
-            // depth for clears and 4 (LessEqual) so hidden parts make no silhouette.
+            // Read here and restored at the end of the buffer. The code sets Always to ignore
+            // depth for clears and LessEqual so hidden parts make no silhouette.
             float previousGuiZTest = Shader.GetGlobalFloat(GuiZ);
             // Quad just past the near plane covering the whole viewport.
             Vector3[] clip =
@@ -289,14 +289,14 @@ namespace HoverLoot
             screenQuad.RecalculateBounds();
 
             // Clear the stencil before drawing the silhouettes.
-            commands.SetGlobalFloat(GuiZ, 8);
+            commands.SetGlobalFloat(GuiZ, (int)CompareFunction.Always);
             properties.Clear();
             properties.SetColor(ColorId, Color.white);
             properties.SetTexture(MainTex, Texture2D.whiteTexture);
             commands.DrawMesh(screenQuad, Matrix4x4.identity, SoftGlow.ClearMaterial, 0, 0, properties);
 
             // Phase one writes the silhouettes into the stencil and draws no colour.
-            commands.SetGlobalFloat(GuiZ, 4);
+            commands.SetGlobalFloat(GuiZ, (int)CompareFunction.LessEqual);
             foreach (SoftGlow.Source source in visible)
                 Draw(source, source.renderer.localToWorldMatrix, SoftGlow.MaskMaterial, Color.white);
 
@@ -336,7 +336,7 @@ namespace HoverLoot
             }
 
             // Remove the stencil written by this effect.
-            commands.SetGlobalFloat(GuiZ, 8);
+            commands.SetGlobalFloat(GuiZ, (int)CompareFunction.Always);
             properties.Clear();
             properties.SetColor(ColorId, Color.white);
             properties.SetTexture(MainTex, Texture2D.whiteTexture);
