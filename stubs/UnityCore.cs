@@ -194,7 +194,7 @@ namespace UnityEngine
                 Each("OnPreCull", c.gameObject.components.OfType<MonoBehaviour>());
             GUI.BeginFrame();
             // Each script draws at the GUI.depth it leaves behind; the engine draws lower depths later, on top.
-            foreach (var b in scripts.ToList())
+            foreach (var b in scripts)
             {
                 if (!b.Runs) continue;
                 int first = GUI.drawn.Count;
